@@ -91,7 +91,7 @@ EXPORT void *Evmevo_InternalDebugging(void *p1, void *p2)
 	return NULL;
 }
 
-EXPORT void Evmevo_FreeString(void *p1) { free(p1); }
+EXPORT void Evmevo_FreeString(void *str) { free(str); }
 
 /* ---------------------------------------------------------------------------- messages */
 static char *pending, *returned; /* pending messages joined by '\n'; the last string returned */
@@ -402,7 +402,7 @@ EXPORT bool Evmevo__Texture_NativeRenderer_CanGenerateNativeTexture(const char *
 	return *str(engine) != 0;
 }
 
-EXPORT void Evmevo__Texture_NativeRenderer_NativeMemcpy(void *p1, const void *p2, int size) { memcpy(p1, p2, size); }
+EXPORT void Evmevo__Texture_NativeRenderer_NativeMemcpy(void *destination, const void *source, int size) { memcpy(destination, source, size); }
 
 EXPORT int Evmevo__Texture_NativeRenderer_GetRenderID(int id, void *nativeTexturePtr, int width, int height,
 	void *nativeContext, int nativeContextSize)
